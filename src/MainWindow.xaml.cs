@@ -52,6 +52,7 @@ namespace JURA_KI_Entferner
             Process processDelete = new Process();
 
             // Iteriert über alle Subkeys im Uninstall Key
+            using (uninstallKey)
             foreach (var productID in uninstallKey.GetSubKeyNames())
             {
                 RegistryKey subKey = uninstallKey.OpenSubKey(productID);
@@ -60,12 +61,14 @@ namespace JURA_KI_Entferner
                 // DisplayName never matches.
                 string programName = Convert.ToString(subKey.GetValue("DisplayName"));
                 string uninstallString = Convert.ToString(subKey.GetValue("UninstallString"));
+                subKey.Close();
 
                 // Überprüft, ob der Name "JURA KI" enthält
                 if (programName.Contains("JURA KI"))
                 {
-                    // Extrahiere die ProductID
-                    string productid = uninstallString.Substring(uninstallString.IndexOf("{"));
+                    // Extrahiere die ProductID. Without an opening brace the whole string is kept,
+                    // and TryParse then rejects it.
+                    string productid = uninstallString.Substring(Math.Max(uninstallString.IndexOf("{"), 0));
 
                     // Nur eine gültige ProductID wird an die Kommandozeile übergeben
                     int closingBrace = productid.IndexOf("}");
@@ -101,9 +104,10 @@ namespace JURA_KI_Entferner
                     int exitCode = processDelete.ExitCode;
 
                     // Überprüft den Exit-Code und zeigt entsprechende Nachricht oder löscht die Ordner
-                    if (exitCode != 0)
+                    // 3010 is a success that asks for a restart, which restartPC offers.
+                    if (exitCode != 0 && exitCode != 3010)
                     {
-                        // Exit code 1602 returns without any dialog. Every other non-zero code
+                        // Exit code 1602 returns without any dialog. Every other failure code
                         // shows the failure message.
                         if (exitCode != 1602)
                         {
@@ -156,6 +160,11 @@ namespace JURA_KI_Entferner
                 // Iteriert über die Prozesse und beendet sie
                 foreach (Process p in processes)
                 {
+                    // An updater that was a child of "anonymer" has already been killed with it.
+                    if (p.HasExited)
+                    {
+                        continue;
+                    }
                     // Children of "anonymer" are collected and killed while the parent still runs.
                     // The parent is killed after them.
                     if (p.ProcessName == "anonymer")
@@ -165,6 +174,8 @@ namespace JURA_KI_Entferner
                         foreach (var cp in childProcesses)
                         {
                             cp.Kill();
+                            // Kill returns before the process has ended. Waiting lets HasExited above see it.
+                            cp.WaitForExit();
                         }
                     }
                     p.Kill();
