@@ -134,11 +134,11 @@ namespace JURA_KI_Entferner
             if (!Directory.Exists(pathsToDelete[0]) && !Directory.Exists(pathsToDelete[1]) && !Directory.Exists(pathsToDelete[2]) && !Directory.Exists(pathsToDelete[3]))
             {
                 // Zeigt Fehlermeldung an, wenn jura ki nicht gefunden wurde
-                MessageWindow NoJuraKIFoundMsg = new MessageWindow();
-                NoJuraKIFoundMsg.SetMessageAndTitle("Die JURA KI Installation konnte nicht gefunden werden.");
-                NoJuraKIFoundMsg.SetHeightAndWidth(150, 375);
-                NoJuraKIFoundMsg.OkBtnMode();
-                NoJuraKIFoundMsg.ShowDialog();
+                MessageWindow noJuraKIFoundMsg = new MessageWindow();
+                noJuraKIFoundMsg.SetMessageAndTitle("Die JURA KI Installation konnte nicht gefunden werden.");
+                noJuraKIFoundMsg.SetHeightAndWidth(150, 375);
+                noJuraKIFoundMsg.OkBtnMode();
+                noJuraKIFoundMsg.ShowDialog();
             }
             else
             {
@@ -152,9 +152,9 @@ namespace JURA_KI_Entferner
         private void checkActiveProcesses()
         {
             // Erhält aktive Prozesse mit dem Namen "anonymer", "anonymer.update" oder "anonymer.update2"
-            var procname = new[] { "anonymer", "anonymer.update", "anonymer.update2" };
+            var processNames = new[] { "anonymer", "anonymer.update", "anonymer.update2" };
             // Process names are given without ".exe".
-            var processes = procname.SelectMany(name => Process.GetProcessesByName(name)).ToArray();
+            var processes = processNames.SelectMany(name => Process.GetProcessesByName(name)).ToArray();
             if (processes.Length != 0)
             {
                 // Iteriert über die Prozesse und beendet sie
@@ -198,11 +198,11 @@ namespace JURA_KI_Entferner
                     {
                         // Throws if the child has exited between the query and this lookup. That
                         // exception also reaches the catch in btnOK_Click.
-                        var chiProcessId = Process.GetProcessById(Convert.ToInt32(id));
+                        var child = Process.GetProcessById(Convert.ToInt32(id));
 
-                        if (chiProcessId != null)
+                        if (child != null)
                         {
-                            children.Add(chiProcessId);
+                            children.Add(child);
                         }
                     }
                 }
@@ -213,15 +213,15 @@ namespace JURA_KI_Entferner
         // Fragt, ob der PC neu gestartet werden soll
         private void restartPC()
         {
-            var restartBtnMessage = "JURA KI wurde erfolgreich entfernt.\n\nMöchten Sie den PC neu starten?";
-            MessageWindow restartBtn = new MessageWindow();
-            restartBtn.SetMessageAndTitle(restartBtnMessage);
-            restartBtn.YesNoBtnMode();
-            restartBtn.SetHeightAndWidth(150, 350);
+            var restartMessage = "JURA KI wurde erfolgreich entfernt.\n\nMöchten Sie den PC neu starten?";
+            MessageWindow restartMsg = new MessageWindow();
+            restartMsg.SetMessageAndTitle(restartMessage);
+            restartMsg.YesNoBtnMode();
+            restartMsg.SetHeightAndWidth(150, 350);
             // Widens the text margins beyond the dialog's default.
-            restartBtn.messageTextBlock.Margin = new Thickness(25, 12.5, 25, 12.5);
+            restartMsg.messageTextBlock.Margin = new Thickness(25, 12.5, 25, 12.5);
             // Only the Yes button yields true. No and closing the dialog both skip the restart.
-            if (restartBtn.ShowDialog() == true)
+            if (restartMsg.ShowDialog() == true)
             {
                 // "/r /t 0" restarts at once with no delay.
                 Process.Start("shutdown", "/r /t 0");
@@ -235,7 +235,7 @@ namespace JURA_KI_Entferner
             {
                 // The main window is hidden first, so only the dialogs stay visible while the work
                 // runs.
-                visibility();
+                hideMainWindow();
                 // Processes are stopped before the uninstall and folder deletion so their files
                 // are no longer held open.
                 checkActiveProcesses();
@@ -261,7 +261,7 @@ namespace JURA_KI_Entferner
         }
 
         // Blendet das MainWindow aus
-        private void visibility()
+        private void hideMainWindow()
         {
             mainWindow.Visibility = Visibility.Hidden;
             mainWindow.UpdateLayout();
