@@ -15,11 +15,11 @@ namespace JURA_KI_Entferner
         /// Order matters, because the not-found check in uninstallJuraKI reads only indexes 0 to 3.
         /// </summary>
         private String[] pathsToDelete = {@"C:\anonym",
-                @"" + Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\JuraAI",
-                @"" + Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\jura-ki",
-                @"" + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\JURA KI",
-                @"" + Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\JaldeLia\Jura-KI",
-                @"" + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Turbo.net\Sandbox\Anonymer"};
+                Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\JuraAI",
+                Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\jura-ki",
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\JURA KI",
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\JaldeLia\Jura-KI",
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Turbo.net\Sandbox\Anonymer"};
 
         // Konstruktor
         public MainWindow()
@@ -113,7 +113,7 @@ namespace JURA_KI_Entferner
                         {
                             // Zeigt Fehlermeldung an, wenn die Deinstallation fehlschlägt
                             MessageWindow deinstallationFailedMsg = new MessageWindow();
-                            deinstallationFailedMsg.SetMessageAndTitle("Die Entfernung von JURA KI ist fehlgeschlagen. Versuchen Sie es später erneut." + Environment.NewLine + "ExitCode: " + processDelete.ExitCode);
+                            deinstallationFailedMsg.SetMessageAndTitle("Die Entfernung von JURA KI ist fehlgeschlagen. Versuchen Sie es später erneut." + Environment.NewLine + "ExitCode: " + exitCode);
                             deinstallationFailedMsg.SetHeightAndWidth(175, 350);
                             deinstallationFailedMsg.OkBtnMode();
                             deinstallationFailedMsg.ShowDialog();
@@ -213,9 +213,8 @@ namespace JURA_KI_Entferner
         // Fragt, ob der PC neu gestartet werden soll
         private void restartPC()
         {
-            var restartMessage = "JURA KI wurde erfolgreich entfernt.\n\nMöchten Sie den PC neu starten?";
             MessageWindow restartMsg = new MessageWindow();
-            restartMsg.SetMessageAndTitle(restartMessage);
+            restartMsg.SetMessageAndTitle("JURA KI wurde erfolgreich entfernt.\n\nMöchten Sie den PC neu starten?");
             restartMsg.YesNoBtnMode();
             restartMsg.SetHeightAndWidth(150, 350);
             // Widens the text margins beyond the dialog's default.
